@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using Xunit;
+
+namespace AsyncFtp.Tests
+{
+    public class AsyncFtpTests : IClassFixture<FtpServerFixture>
+    {
+        private static readonly byte[] content = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 };
+        private readonly FtpServerFixture server;
+
+        public AsyncFtpTests(FtpServerFixture server)
+        {
+            this.server = server;
+        }
+        private AsyncFtp Anonymous(bool usePassive)
+        {
+            return new AsyncFtp("anonymous", "test@example.org", 4) { UsePassive = usePassive };
+        }
+
+        [Fact]
+        public void UploadOfLocalFileInActiveModeStoresItsBytesAndReportsProgress()
+        {
+            var local = Path.GetTempFileName();
+            File.WriteAllBytes(local, content);
+            var ftp = Anonymous(false);
+            var events = new List<string>();
+            ftp.UploadFileProgessChanged += e => events.Add(e.Total + ":" + e.Done);
+
+            ftp.Upload(server.Uri("upload.bin"), local);
+
+            File.Delete(local);
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(server.Root, "upload.bin")));
+            Assert.Equal(new[] { "10:4", "10:8", "10:10", "10:10" }, events);
+        }
+
+        [Fact]
+        public void DownloadIntoByteArrayInPassiveModeReturnsTheBytesAndReportsProgress()
+        {
+            File.WriteAllBytes(Path.Combine(server.Root, "download.bin"), content);
+            var ftp = Anonymous(true);
+            var done = new List<long>();
+            ftp.DownloadFileProgressChanged += e => done.Add(e.Done);
+            byte[] file;
+
+            ftp.Download(server.Uri("download.bin"), out file);
+
+            Assert.Equal(content, file);
+            Assert.Equal(new long[] { 4, 8, 10, 10 }, done);
+        }
+
+        [Fact]
+        public void DownloadIntoLocalFileWritesTheServersBytes()
+        {
+            File.WriteAllBytes(Path.Combine(server.Root, "tofile.bin"), content);
+            var local = Path.GetTempFileName();
+
+            Anonymous(true).Download(server.Uri("tofile.bin"), local);
+
+            Assert.Equal(content, File.ReadAllBytes(local));
+            File.Delete(local);
+        }
+
+        [Fact]
+        public void FailedDownloadsYieldNullOrThrowWhenWritingALocalFile()
+        {
+            byte[] file;
+            Anonymous(true).Download(server.Uri("missing.bin"), out file);
+            Assert.Null(file);
+
+            File.WriteAllBytes(Path.Combine(server.Root, "private.bin"), content);
+            new AsyncFtp("someone", "wrong", 4) { UsePassive = true }.Download(server.Uri("private.bin"), out file);
+            Assert.Null(file);
+
+            var local = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Assert.ThrowsAny<Exception>(() => Anonymous(true).Download(server.Uri("missing.bin"), local));
+        }
+
+        [Fact]
+        public void UploadOfStreamWithoutLengthReturnsWithoutProgress()
+        {
+            var ftp = Anonymous(true);
+            var raised = false;
+            ftp.UploadFileProgessChanged += e => raised = true;
+
+            using (var stream = new GZipStream(new MemoryStream(), CompressionMode.Decompress))
+            {
+                ftp.Upload(server.Uri("nolength.bin"), stream);
+            }
+
+            Assert.False(raised);
+        }
+    }
+}
