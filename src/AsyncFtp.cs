@@ -209,6 +209,63 @@ namespace AsyncFtp
                 filestream.Write(filebytes, 0, filebytes.Length);
             }
         }
+        public void Delete(Uri ftpfile)
+        {
+            var state = new FtpState();
+            if (Send(ftpfile, WebRequestMethods.Ftp.DeleteFile, state) != null && deleteFileHandler != null)
+            {
+                deleteFileHandler(new DeleteFileEventArgs(state.StatusDescription));
+            }
+        }
+        /// <summary>
+        /// Raises ListDirectory with the non-empty lines of the reply, the entry names.
+        /// </summary>
+        public void List(Uri ftpdirectory)
+        {
+            var state = new FtpState();
+            var text = Send(ftpdirectory, WebRequestMethods.Ftp.ListDirectory, state);
+            if (text != null && listDirectoryHandler != null)
+            {
+                listDirectoryHandler(new ListDirectoryEventArgs(new List<string>(text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))));
+            }
+        }
+        public void MakeDirectory(Uri ftpdirectory)
+        {
+            var state = new FtpState();
+            if (Send(ftpdirectory, WebRequestMethods.Ftp.MakeDirectory, state) != null && createDirectoryHandler != null)
+            {
+                createDirectoryHandler(new CreateDirectoryEventArgs(ftpdirectory.LocalPath));
+            }
+        }
+        /// <summary>
+        /// Takes the reply on the calling thread and returns its text. On failure the exception is
+        /// recorded on the state and null is returned.
+        /// </summary>
+        private string Send(Uri ftpuri, string method, FtpState state)
+        {
+            var request = WebRequest.Create(ftpuri) as FtpWebRequest;
+            request.Method = method;
+            request.Credentials = Credential;
+            request.UsePassive = UsePassive;
+            state.Request = request;
+
+            try
+            {
+                var response = request.GetResponse() as FtpWebResponse;
+                var reader = new StreamReader(response.GetResponseStream());
+                var text = reader.ReadToEnd();
+                reader.Close();
+                response.Close();
+                state.StatusDescription = response.StatusDescription;
+                return text;
+            }
+            catch (Exception e)
+            {
+                state.OperationException = e;
+                state.OperationComplete.Set();
+                return null;
+            }
+        }
         /// <summary>
         /// Runs on a thread-pool thread. Its result or error is recorded on the state and the wait
         /// handle is signalled.

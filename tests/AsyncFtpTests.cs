@@ -92,5 +92,50 @@ namespace AsyncFtp.Tests
 
             Assert.False(raised);
         }
+
+        [Fact]
+        public void DeleteRemovesTheFileWithThe250ReplyAndIsSilentForAMissingFile()
+        {
+            var path = Path.Combine(server.Root, "delete.bin");
+            File.WriteAllBytes(path, content);
+            var ftp = Anonymous(true);
+            var messages = new List<string>();
+            ftp.DeleteFile += e => messages.Add(e.Message);
+
+            ftp.Delete(server.Uri("delete.bin"));
+            ftp.Delete(server.Uri("delete.bin"));
+
+            Assert.False(File.Exists(path));
+            Assert.StartsWith("250", Assert.Single(messages));
+        }
+
+        [Fact]
+        public void ListNamesTheFilesInAFolder()
+        {
+            Directory.CreateDirectory(Path.Combine(server.Root, "listed"));
+            File.WriteAllBytes(Path.Combine(server.Root, "listed", "a.bin"), content);
+            File.WriteAllBytes(Path.Combine(server.Root, "listed", "b.bin"), content);
+            var ftp = Anonymous(true);
+            List<string> items = null;
+            ftp.ListDirectory += e => items = e.Items;
+
+            ftp.List(server.Uri("listed/"));
+
+            Assert.Contains("a.bin", items);
+            Assert.Contains("b.bin", items);
+        }
+
+        [Fact]
+        public void MakeDirectoryCreatesTheFolderAndReportsItsPath()
+        {
+            var ftp = Anonymous(true);
+            string directory = null;
+            ftp.CreateDirectory += e => directory = e.Directory;
+
+            ftp.MakeDirectory(server.Uri("made"));
+
+            Assert.True(Directory.Exists(Path.Combine(server.Root, "made")));
+            Assert.Equal("/made", directory);
+        }
     }
 }
