@@ -122,19 +122,20 @@ namespace AsyncFtp
                 // Closing the request stream ends the data upload, so it has to happen before the
                 // response is requested.
                 reqstream.Close();               
-                // The final server reply is collected on a callback thread, and this method does
-                // not wait for it.
+                // The final server reply is collected by the callback, and this method waits for it.
                 state.Request.BeginGetResponse(new AsyncCallback(EndGetResponseCallBack), state);
+                state.OperationComplete.WaitOne();
             }
             catch (Exception e)
             {
                 state.OperationException = e;
                 state.OperationComplete.Set();
+                // Aborting closes the request stream and its data connection.
+                request.Abort();
 
-                return;
+                throw;
             }
-            // Only set here if the callback has already run and failed, since nothing waits on
-            // OperationComplete.
+            // Set once the callback has run and failed.
             if (state.OperationException != null)
                 throw state.OperationException;
         }
@@ -179,26 +180,28 @@ namespace AsyncFtp
                 responsestream.Close();
                 file = memfile.ToArray();
                 // The response was already obtained synchronously, so this second asynchronous
-                // request reuses the same request object.
+                // request reuses the same request object, and the callback closes it.
                 state.Request.BeginGetResponse(new AsyncCallback(EndGetResponseCallBack), state);
+                state.OperationComplete.WaitOne();
 
             }
             catch (Exception e)
             {
-                // The out parameter has to be assigned on every path, so a failed download yields
-                // null rather than throwing.
+                // A failed download is recorded, its connections are closed, and it is passed on to
+                // the caller.
                 file = null;
                 state.OperationException = e;
                 state.OperationComplete.Set();
-                return;
+                request.Abort();
+                throw;
             }
             if (state.OperationException != null)
                 throw state.OperationException;
 
         }
         /// <summary>
-        /// Creates or overwrites the local file only after the download returns. A null array after
-        /// a failure makes the Write throw.
+        /// Creates or overwrites the local file only after the download returns. A failed download
+        /// throws before the local file is touched.
         /// </summary>
         public void Download(Uri ftpfile, string downloadfile)
         {
@@ -239,7 +242,7 @@ namespace AsyncFtp
         }
         /// <summary>
         /// Takes the reply on the calling thread and returns its text. On failure the exception is
-        /// recorded on the state and null is returned.
+        /// recorded on the state, the request is aborted and the exception is rethrown.
         /// </summary>
         private string Send(Uri ftpuri, string method, FtpState state)
         {
@@ -263,7 +266,8 @@ namespace AsyncFtp
             {
                 state.OperationException = e;
                 state.OperationComplete.Set();
-                return null;
+                request.Abort();
+                throw;
             }
         }
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
 using Xunit;
 
 namespace AsyncFtp.Tests
@@ -64,22 +65,21 @@ namespace AsyncFtp.Tests
         }
 
         [Fact]
-        public void FailedDownloadsYieldNullOrThrowWhenWritingALocalFile()
+        public void FailedDownloadsThrowTheServersErrorAndLeaveNoLocalFile()
         {
             byte[] file;
-            Anonymous(true).Download(server.Uri("missing.bin"), out file);
-            Assert.Null(file);
+            Assert.Throws<WebException>(() => Anonymous(true).Download(server.Uri("missing.bin"), out file));
 
             File.WriteAllBytes(Path.Combine(server.Root, "private.bin"), content);
-            new AsyncFtp("someone", "wrong", 4) { UsePassive = true }.Download(server.Uri("private.bin"), out file);
-            Assert.Null(file);
+            Assert.Throws<WebException>(() => new AsyncFtp("someone", "wrong", 4) { UsePassive = true }.Download(server.Uri("private.bin"), out file));
 
             var local = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Assert.ThrowsAny<Exception>(() => Anonymous(true).Download(server.Uri("missing.bin"), local));
+            Assert.Throws<WebException>(() => Anonymous(true).Download(server.Uri("missing.bin"), local));
+            Assert.False(File.Exists(local));
         }
 
         [Fact]
-        public void UploadOfStreamWithoutLengthReturnsWithoutProgress()
+        public void UploadOfStreamWithoutLengthThrowsWithoutProgress()
         {
             var ftp = Anonymous(true);
             var raised = false;
@@ -87,14 +87,14 @@ namespace AsyncFtp.Tests
 
             using (var stream = new GZipStream(new MemoryStream(), CompressionMode.Decompress))
             {
-                ftp.Upload(server.Uri("nolength.bin"), stream);
+                Assert.Throws<NotSupportedException>(() => ftp.Upload(server.Uri("nolength.bin"), stream));
             }
 
             Assert.False(raised);
         }
 
         [Fact]
-        public void DeleteRemovesTheFileWithThe250ReplyAndIsSilentForAMissingFile()
+        public void DeleteRemovesTheFileWithThe250ReplyAndThrowsForAMissingFile()
         {
             var path = Path.Combine(server.Root, "delete.bin");
             File.WriteAllBytes(path, content);
@@ -103,7 +103,7 @@ namespace AsyncFtp.Tests
             ftp.DeleteFile += e => messages.Add(e.Message);
 
             ftp.Delete(server.Uri("delete.bin"));
-            ftp.Delete(server.Uri("delete.bin"));
+            Assert.Throws<WebException>(() => ftp.Delete(server.Uri("delete.bin")));
 
             Assert.False(File.Exists(path));
             Assert.StartsWith("250", Assert.Single(messages));
