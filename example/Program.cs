@@ -16,4 +16,4 @@ ftp.Upload(remote, local);
 ftp.List(directory);
 byte[] file;
 ftp.Download(remote, out file);
-Console.WriteLine(file != null && file.SequenceEqual(File.ReadAllBytes(local)) ? "bytes match" : "bytes differ");
+Console.WriteLine(file.SequenceEqual(File.ReadAllBytes(local)) ? "bytes match" : "bytes differ");

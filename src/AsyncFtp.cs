@@ -215,7 +215,8 @@ namespace AsyncFtp
         public void Delete(Uri ftpfile)
         {
             var state = new FtpState();
-            if (Send(ftpfile, WebRequestMethods.Ftp.DeleteFile, state) != null && deleteFileHandler != null)
+            Send(ftpfile, WebRequestMethods.Ftp.DeleteFile, state);
+            if (deleteFileHandler != null)
             {
                 deleteFileHandler(new DeleteFileEventArgs(state.StatusDescription));
             }
@@ -227,7 +228,7 @@ namespace AsyncFtp
         {
             var state = new FtpState();
             var text = Send(ftpdirectory, WebRequestMethods.Ftp.ListDirectory, state);
-            if (text != null && listDirectoryHandler != null)
+            if (listDirectoryHandler != null)
             {
                 listDirectoryHandler(new ListDirectoryEventArgs(new List<string>(text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))));
             }
@@ -235,7 +236,8 @@ namespace AsyncFtp
         public void MakeDirectory(Uri ftpdirectory)
         {
             var state = new FtpState();
-            if (Send(ftpdirectory, WebRequestMethods.Ftp.MakeDirectory, state) != null && createDirectoryHandler != null)
+            Send(ftpdirectory, WebRequestMethods.Ftp.MakeDirectory, state);
+            if (createDirectoryHandler != null)
             {
                 createDirectoryHandler(new CreateDirectoryEventArgs(ftpdirectory.LocalPath));
             }
